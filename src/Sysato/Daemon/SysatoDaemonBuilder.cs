@@ -26,7 +26,7 @@ namespace Sysato.Daemon
         /// </summary>
         public static void AddBackgroundDaemons(this ISysatoDaemonBuilder builder, Assembly assembly)
         {
-            var hostedServices = assembly.GetExportedTypes().Where(t => typeof(IHostedService).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract);
+            var hostedServices = assembly.GetExportedTypes().Where(t => typeof(IHostedService).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract && !t.ContainsGenericParameters);
 
             foreach (var hostedService in hostedServices)
             {
