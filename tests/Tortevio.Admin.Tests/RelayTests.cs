@@ -9,7 +9,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Tortevio.Admin.BackgroundServices.CapMessageSender;
 using Xunit;
 
 namespace Tortevio.Admin.Tests
@@ -89,30 +88,28 @@ namespace Tortevio.Admin.Tests
         }
 
         [Fact]
-        public void A_pass_handles_at_most_100_messages_oldest_first()
+        public async Task A_pass_handles_at_most_100_messages_oldest_first()
         {
             Queue(Enumerable.Repeat("{}", 101).ToArray());
+            await _host.StartAsync();
 
-            using (var scope = _host.Services.CreateScope())
-            {
-                scope.ServiceProvider.GetRequiredService<CapMessageSender<AdminDbContext>.CapMessageDatabaseGuardWorker<AdminDbContext>>()
-                    .SendMessages(scope.ServiceProvider.GetRequiredService<CapMessageSender<AdminDbContext>>());
-            }
-
+            // The next pass starts a second after this one ends.
+            WaitUntil(() => History().Length == 100);
             Assert.Equal(new long[] { 101 }, Outbox());
-            Assert.Equal(100, History().Length);
+            Assert.Equal(100, _topic.Published.Count);
         }
 
         [Fact]
-        public async Task After_the_host_stops_queued_messages_are_archived_unpublished()
+        public async Task After_the_host_stops_queued_messages_stay_queued_unpublished()
         {
             await _host.StartAsync();
             await _host.StopAsync();
             Queue("{}");
 
-            WaitUntil(() => Outbox().Length == 0);
+            Thread.Sleep(2500);
             Assert.Empty(_topic.Published);
-            Assert.Equal(new long[] { 1 }, History());
+            Assert.Equal(new long[] { 1 }, Outbox());
+            Assert.Empty(History());
         }
 
         [Fact]

@@ -73,8 +73,7 @@ namespace Tortevio.Admin.BackgroundServices.CapMessageSender
 
         public void Stop()
         {
-            // Once disabled, any ticks that still run move rows to history without publishing
-            // them.
+            // Once disabled, any ticks that still run leave the rows queued.
             _isEnabled = false;
             Thread.Sleep(200);
         }
@@ -113,7 +112,7 @@ namespace Tortevio.Admin.BackgroundServices.CapMessageSender
                 {
                     try
                     {
-                        // Publishing is skipped after Stop, but the row is still archived below.
+                        // After Stop the row is neither published nor archived: it stays queued.
                         if (sender._isEnabled)
                         {
                             // MsgId "cap:" plus the row Id stays the same on a resend, so
@@ -126,13 +125,13 @@ namespace Tortevio.Admin.BackgroundServices.CapMessageSender
                                 MsgId = "cap:" + capMessage.Id,
                                 MessageType = capMessage.MessageType
                             });
-                        }
 
-                        DbContext.Set<CapMessage>().Remove(capMessage);
-                        DbContext.Set<CapMessageHistory>().Add(CapMessageHistory.Create(capMessage));
-                        // Saves after each message, so a failure later in the batch keeps the
-                        // earlier messages archived.
-                        DbContext.SaveChanges();
+                            DbContext.Set<CapMessage>().Remove(capMessage);
+                            DbContext.Set<CapMessageHistory>().Add(CapMessageHistory.Create(capMessage));
+                            // Saves after each message, so a failure later in the batch keeps the
+                            // earlier messages archived.
+                            DbContext.SaveChanges();
+                        }
                     }
                     catch (Exception e)
                     {
