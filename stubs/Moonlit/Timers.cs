@@ -12,10 +12,12 @@ namespace Moonlit.Timers
     /// <summary>
     /// Raises Elapsed every Interval milliseconds, one tick at a time: the next waits until the
     /// handler has returned. An exception that escapes a handler is logged and the timer goes on.
+    /// After Stop no further tick starts.
     /// </summary>
     public class ConcurrentTimer
     {
         private readonly ILogger _logger;
+        private volatile bool _stopped;
 
         public ConcurrentTimer(ILogger logger, int interval)
         {
@@ -34,6 +36,10 @@ namespace Moonlit.Timers
                 while (true)
                 {
                     await Task.Delay(Interval);
+                    if (_stopped)
+                    {
+                        return;
+                    }
                     try
                     {
                         Elapsed?.Invoke(this, new ConcurrentTimerElapsedEventArgs());
@@ -44,6 +50,11 @@ namespace Moonlit.Timers
                     }
                 }
             });
+        }
+
+        public void Stop()
+        {
+            _stopped = true;
         }
     }
 }

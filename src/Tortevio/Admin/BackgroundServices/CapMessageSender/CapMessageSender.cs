@@ -14,8 +14,8 @@ using System.Threading;
 namespace Tortevio.Admin.BackgroundServices.CapMessageSender
 {
     /// <summary>
-    /// Polls the outbox table once a second and publishes queued messages in Id order; Stop only
-    /// suppresses publishing and does not stop the timer.
+    /// Polls the outbox table once a second and publishes queued messages in Id order; Stop
+    /// suppresses publishing and stops the timer.
     /// </summary>
     public class CapMessageSender<TDbContext> : ITransientDependency
         where TDbContext : DbContext
@@ -73,8 +73,9 @@ namespace Tortevio.Admin.BackgroundServices.CapMessageSender
 
         public void Stop()
         {
-            // Once disabled, any ticks that still run leave the rows queued.
+            // Once disabled, a tick that still runs leaves its remaining rows queued.
             _isEnabled = false;
+            _timer?.Stop();
             Thread.Sleep(200);
         }
 
