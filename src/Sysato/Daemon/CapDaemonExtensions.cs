@@ -3,7 +3,7 @@ using Tortevio.Admin.BackgroundServices.CapMessageSender;
 
 namespace Sysato.Daemon
 {
-    public static class CExtensions
+    public static class CapDaemonExtensions
     {
         /// <summary>
         /// Registers the hosted service that drives the outbox sender for this context type; the
