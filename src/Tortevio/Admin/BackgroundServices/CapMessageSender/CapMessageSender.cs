@@ -51,8 +51,8 @@ namespace Tortevio.Admin.BackgroundServices.CapMessageSender
             // build up across ticks.
             using (var scope = ServiceProvider.CreateScope())
             {
-                var capGuardWroker = scope.ServiceProvider.GetRequiredService<CapMessageDatabaseGuardWorker<TDbContext>>();
-                capGuardWroker.SendMessages(this);
+                var capGuardWorker = scope.ServiceProvider.GetRequiredService<CapMessageDatabaseGuardWorker<TDbContext>>();
+                capGuardWorker.SendMessages(this);
             }
         }
 
